@@ -1,0 +1,14 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Quanovan.DBFunctions;
+using Quanovan.DBClasses;
+using System.Net.Mail;
+using Microsoft.Extensions.Configuration;
+using System.Net.Http;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+namespace Quanovan.Controllers
+{
+    public partial class FlowsController : ControllerBase { }
+}
