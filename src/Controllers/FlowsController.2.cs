@@ -1,8 +1,4 @@
 using Quanovan.Classes;
-using Quanovan.Classes.General.Debug.Token;
-using COM_Library.COM;
-using COM_Library.COM.Email;
-using COM_Library.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -22,9 +18,14 @@ namespace Quanovan.Controllers
     [Route("api/[controller]")]
     [ApiController]
     [Authorize(AuthenticationSchemes = "Bearer")]
-    public class FlowsController : ControllerBase
+    public partial class FlowsController : ControllerBase
     {
         private readonly ChatbotContext db;
+
+        public FlowsController(ChatbotContext context)
+        {
+            db = context;
+        }
 
         [HttpPost("[action]")]
         public async Task<IActionResult> Update_Username([FromBody] Classes.General.Message Body)

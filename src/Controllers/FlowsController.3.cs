@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Quanovan.DBFunctions;
-using Quanovan.DBClasses;
 using System.Net.Mail;
 using Microsoft.Extensions.Configuration;
 using System.Net.Http;

@@ -6,7 +6,6 @@ namespace Quanovan.Controllers
 {
     public partial class FlowsController : ControllerBase
     {
-        private readonly ChatbotContext db;
 
         [HttpPost("[action]")]
         public async Task<IActionResult> Update_Prefix([FromBody] Classes.General.Message Body)

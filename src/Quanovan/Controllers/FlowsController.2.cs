@@ -11,13 +11,9 @@ using Quanovan.Classes.General;
 namespace Quanovan.Controllers
 {
 
-    [Route("api/[controller]")]
-    [ApiController]
-    [Authorize(AuthenticationSchemes = "Bearer")]
     public partial class FlowsController : ControllerBase
     {
 
-        private readonly ChatbotContext db;
 
 
         [HttpPost("[action]")]

@@ -6,7 +6,6 @@ namespace Quanovan.Controllers
 {
     public partial class FlowsController : ControllerBase
     {
-        private readonly Quanovan.Models.ChatbotContext db;
 
 [HttpPost("[action]")]
 public async Task<IActionResult> Update_Name([FromBody] Quanovan.Classes.General.Message Body)

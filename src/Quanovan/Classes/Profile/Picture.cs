@@ -15,4 +15,8 @@ namespace Quanovan.Classes.Profile
         public string FileName { get; set; }
         public byte[] Content { get; set; }
     }
+
+    public class ChatPicture : Picture
+    {
+    }
 }

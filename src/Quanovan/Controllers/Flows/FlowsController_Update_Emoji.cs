@@ -8,7 +8,6 @@ namespace Quanovan.Controllers
 {
     public partial class FlowsController : ControllerBase
     {
-        private readonly ChatbotContext db;
 
         [HttpPost("[action]")]
         public async Task<IActionResult> Update_Emoji([FromBody] Message Body)

@@ -13,7 +13,6 @@ namespace Quanovan.Controllers
 {
     public partial class FlowsController : ControllerBase
     {
-        private readonly ChatbotContext db;
 
         [HttpPost("[action]")]
         public async Task<IActionResult> Update_Endpoint([FromBody] Quanovan.Classes.General.Message Body)

@@ -1,0 +1,92 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Quanovan.Classes.Authenticator;
+using Quanovan.Classes.General;
+using Quanovan.Models;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Quanovan.Tests
+{
+    // The program as it runs: Kestrel on a loopback port, a SQLite file of its own, the SMTP stand-in.
+    public class TestApp : IDisposable
+    {
+        public const string Admin = "admin@localhost";
+        public static readonly string MailFolder = Path.Combine(AppContext.BaseDirectory, "mail");
+        public static readonly SmtpStandIn.SmtpServer Smtp = StartSmtp();
+
+        public readonly WebApplicationFactory<Program> Factory;
+        public readonly HttpClient Client;
+        private readonly string database;
+
+        public TestApp()
+        {
+            database = Path.Combine(AppContext.BaseDirectory, "test-" + Guid.NewGuid().ToString("N") + ".db");
+            Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:Chatbot", "Data Source=" + database));
+            Factory.UseKestrel(0);
+            Factory.StartServer();
+            Client = Factory.CreateClient();
+            Environment.SetEnvironmentVariable("QUANOVAN_BACKEND_ENDPOINT", Client.BaseAddress.ToString().TrimEnd('/'));
+            ChatbotContext db = Db();
+            db.T_Parameters.Single(u => u.Name == "SMTPPORT").Value = Smtp.Port.ToString();
+            db.SaveChanges();
+        }
+
+        private static SmtpStandIn.SmtpServer StartSmtp()
+        {
+            if (Directory.Exists(MailFolder))
+            {
+                Directory.Delete(MailFolder, true);
+            }
+            var server = new SmtpStandIn.SmtpServer(0, MailFolder, Environment.GetEnvironmentVariable("SSL_CERT_FILE"));
+            _ = server.Run();
+            return server;
+        }
+
+        public static string[] Mails() => Directory.GetFiles(MailFolder).Select(File.ReadAllText).ToArray();
+
+        public ChatbotContext Db() => Factory.Services.CreateScope().ServiceProvider.GetRequiredService<ChatbotContext>();
+
+        public async Task<string> Login(string Username = Admin, string Password = "admin")
+        {
+            Login login = await Client.GetFromJsonAsync<Login>($"api/Authenticator/Login?Username={Username}&Password={Password}");
+            Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.Token);
+            return login.Token;
+        }
+
+        public Task<Return> Start(string action) => Send(action, 0, null, null);
+
+        public Task<Return> Pick(string action, Return previous, string value)
+        {
+            Return.Entry._List._Options option = previous.Question.List.Options.Single(o => o.Value == value);
+            return Send(action, previous.Parameters.Status, option.Value, option.Text);
+        }
+
+        public Task<Return> Type(string action, Return previous, string text) => Send(action, previous.Parameters.Status, null, text);
+
+        public Task<Return> Upload(string action, Return previous, string name, byte[] content) =>
+            Send(action, previous.Parameters.Status, null, null, new Message._Files { Filename = name, Content = content });
+
+        public async Task<Return> Send(string action, int status, string value, string text, params Message._Files[] files)
+        {
+            var body = new Message { Status = status, Username = Admin, Chatusername = "quanovan", Value = value, Text = text, Files = files };
+            HttpResponseMessage response = await Client.PostAsJsonAsync("api/" + action, body);
+            response.EnsureSuccessStatusCode();
+            return await response.Content.ReadFromJsonAsync<Return>();
+        }
+
+        public static string Said(Return answer) => string.Join("\n", answer.Answers.Select(m => m.Text.Text));
+
+        public static string[] Offered(Return answer) => answer.Question.List.Options.Select(o => o.Value).ToArray();
+
+        public void Dispose()
+        {
+            Factory.Dispose();
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            File.Delete(database);
+        }
+    }
+}
