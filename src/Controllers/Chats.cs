@@ -29,6 +29,32 @@ namespace Quanovan.Controllers
             db = context;
         }
 
+        [HttpPut("[action]")]
+        public Task<IActionResult> ProfilePicture([FromBody] ChatPicture Body) => SavePicture(Body, "Chats/Profile");
+
+        [HttpPut("[action]")]
+        public Task<IActionResult> CoverPicture([FromBody] ChatPicture Body) => SavePicture(Body, "Chats/Cover");
+
+        private async Task<IActionResult> SavePicture(ChatPicture Body, string Route)
+        {
+            try
+            {
+                string Id = Guid.NewGuid().ToString();
+                string ext = Path.GetExtension(Body.FileName);
+                if (!Directory.Exists(Route))
+                {
+                    Directory.CreateDirectory(Route);
+                }
+                string path = Path.Combine(Route, Id + ext);
+                await System.IO.File.WriteAllBytesAsync(path, Body.Content);
+                return Ok(Id + ext);
+            }
+            catch (Exception Ex)
+            {
+                return StatusCode(500, Ex.Message);
+            }
+        }
+
         [HttpPost("[action]")]
         [Authorize]
         public async Task<IActionResult> Create([FromBody] Quanovan.Classes.General.Message Body)
