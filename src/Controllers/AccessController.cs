@@ -573,7 +573,7 @@ namespace Quanovan.Controllers
                     T_Variables ChatVariable = await db.T_Variables.Where(u => u.Name == "Access_Flow_Chat_Variable" && u.Chat == Body.Chatusername && u.Flow == "Flow" && u.User == Body.Username).FirstOrDefaultAsync();
                     T_Variables FlowVariable = await db.T_Variables.Where(u => u.Name == "Access_Flow_Flow_Variable" && u.Chat == Body.Chatusername && u.Flow == "Flow" && u.User == Body.Username).FirstOrDefaultAsync();
 
-                    T_Flows Flow = await db.T_Flows.Where(u => u.Name == Body.Text && u.Chat_ID == ChatVariable.Number && u.Parent == FlowVariable.Number).FirstOrDefaultAsync();
+                    T_Flows Flow = await db.T_Flows.Where(u => u.Name == Body.Value && u.Chat_ID == ChatVariable.Number && u.Parent == FlowVariable.Number).FirstOrDefaultAsync();
 
                     FlowVariable.Number = Flow.ID;
                     await db.SaveChangesAsync();
@@ -1421,7 +1421,7 @@ namespace Quanovan.Controllers
                     T_Variables ChatVariable = await db.T_Variables.Where(u => u.Name == "Chat" && u.Chat == Body.Chatusername && u.Flow == "Remove_Flow" && u.User == Body.Username).FirstOrDefaultAsync();
                     T_Variables FlowVariable = await db.T_Variables.Where(u => u.Name == "Flow" && u.Chat == Body.Chatusername && u.Flow == "Remove_Flow" && u.User == Body.Username).FirstOrDefaultAsync();
 
-                    T_Flows Flow = await db.T_Flows.Where(u => u.Name == Body.Text && u.Chat_ID == ChatVariable.Number && u.Parent == FlowVariable.Number).FirstOrDefaultAsync();
+                    T_Flows Flow = await db.T_Flows.Where(u => u.Name == Body.Value && u.Chat_ID == ChatVariable.Number && u.Parent == FlowVariable.Number).FirstOrDefaultAsync();
 
                     FlowVariable.Number = Flow.ID;
                     await db.SaveChangesAsync();

@@ -1,6 +1,5 @@
 using Quanovan.Classes.Contact;
 using System.Net.Http.Json;
-using System.Text;
 
 namespace Quanovan.Tests
 {
@@ -21,8 +20,7 @@ namespace Quanovan.Tests
             string mail = Assert.Single(TestApp.Mails(), m => m.Contains("Subject: Contacto 7f3a"));
             Assert.Contains("X-Envelope-To: <contact@company.example>", mail);
             Assert.Contains("From: quanovan@localhost", mail);
-            string body = Encoding.UTF8.GetString(Convert.FromBase64String(mail.Substring(mail.IndexOf("\r\n\r\n")).Trim()));
-            Assert.Equal("Nombre: Ana Ruiz\nCorreo electrónico: ana@example.com\nTeléfono: 5551234\nProyecto: Bot de ventas\nMensaje: Quiero un bot", body);
+            Assert.Equal("Nombre: Ana Ruiz\nCorreo electrónico: ana@example.com\nTeléfono: 5551234\nProyecto: Bot de ventas\nMensaje: Quiero un bot", TestApp.MailBody(mail));
         }
 
         [Fact]

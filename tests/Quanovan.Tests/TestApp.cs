@@ -48,6 +48,14 @@ namespace Quanovan.Tests
 
         public static string[] Mails() => Directory.GetFiles(MailFolder).Select(File.ReadAllText).ToArray();
 
+        public static string[] MailsTo(string address) => Mails().Where(m => m.Contains("X-Envelope-To: <" + address + ">")).ToArray();
+
+        public static string MailBody(string mail)
+        {
+            string body = mail.Substring(mail.IndexOf("\r\n\r\n")).Trim();
+            return mail.Contains("Content-Transfer-Encoding: base64") ? System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(body)) : body.Replace("=\r\n", "");
+        }
+
         public ChatbotContext Db() => Factory.Services.CreateScope().ServiceProvider.GetRequiredService<ChatbotContext>();
 
         public async Task<string> Login(string Username = Admin, string Password = "admin")
