@@ -13,24 +13,6 @@ namespace Quanovan.Tests
             App.Login().Wait();
         }
 
-        // A chat with the tree: A (node) > A1 (node) > A1a (flow); A > A2 (flow); B (node).
-        private (T_Chats Chat, Dictionary<string, int> Flows) NewTree(string username)
-        {
-            ChatbotContext db = App.Db();
-            var chat = new T_Chats { Username = username, Administrator = TestApp.Admin };
-            db.T_Chats.Add(chat);
-            db.SaveChanges();
-            var flows = new Dictionary<string, int>();
-            foreach (var (name, parent, category) in new[] { ("A", "", 0), ("A1", "A", 0), ("A1a", "A1", 1), ("A2", "A", 1), ("B", "", 0) })
-            {
-                var flow = new T_Flows { Chat_ID = chat.ID, Parent = parent == "" ? 0 : flows[parent], Category = category, Name = name, Emoji = "🔹" };
-                db.T_Flows.Add(flow);
-                db.SaveChanges();
-                flows[name] = flow.ID;
-            }
-            return (chat, flows);
-        }
-
         private T_Users NewUser(string username)
         {
             ChatbotContext db = App.Db();
@@ -54,7 +36,7 @@ namespace Quanovan.Tests
         [Fact]
         public async Task Add_Chat_grants_every_flow_and_mails_each_existing_user()
         {
-            var (chat, flows) = NewTree("chatbot1");
+            var (chat, flows) = App.NewTree("chatbot1");
             T_Users ana = NewUser("ana@localhost"), beto = NewUser("beto@localhost");
 
             Return answer = await App.Start("Access/Add_Chat");
@@ -76,7 +58,7 @@ namespace Quanovan.Tests
         [Fact]
         public async Task Add_Flow_grants_the_node_with_those_below_and_above_it()
         {
-            var (chat, flows) = NewTree("chatbot2");
+            var (chat, flows) = App.NewTree("chatbot2");
             T_Users carla = NewUser("carla@localhost");
 
             Return answer = await App.Start("Access/Add_Flow");
@@ -96,8 +78,8 @@ namespace Quanovan.Tests
         [Fact]
         public async Task Remove_Chat_takes_away_all_access_to_the_chat()
         {
-            var (chat, flows) = NewTree("chatbot3");
-            var (otherChat, otherFlows) = NewTree("chatbot3b");
+            var (chat, flows) = App.NewTree("chatbot3");
+            var (otherChat, otherFlows) = App.NewTree("chatbot3b");
             T_Users dora = NewUser("dora@localhost");
             GrantAll(dora, chat, flows.Values);
             GrantAll(dora, otherChat, otherFlows.Values);
@@ -116,7 +98,7 @@ namespace Quanovan.Tests
         [Fact]
         public async Task Remove_Flow_takes_away_the_node_and_those_below_it()
         {
-            var (chat, flows) = NewTree("chatbot4");
+            var (chat, flows) = App.NewTree("chatbot4");
             T_Users eva = NewUser("eva@localhost");
             GrantAll(eva, chat, flows.Values);
 
@@ -135,7 +117,7 @@ namespace Quanovan.Tests
         [Fact]
         public async Task Add_Chat_reports_the_user_whose_mail_failed()
         {
-            NewTree("chatbot5");
+            App.NewTree("chatbot5");
             NewUser("fer@localhost");
             ChatbotContext db = App.Db();
             db.T_Parameters.Single(u => u.Name == "SMTPPORT").Value = "1";

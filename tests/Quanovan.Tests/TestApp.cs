@@ -58,6 +58,28 @@ namespace Quanovan.Tests
 
         public ChatbotContext Db() => Factory.Services.CreateScope().ServiceProvider.GetRequiredService<ChatbotContext>();
 
+        // A chat with the tree: A (node) > A1 (node) > A1a (flow); A > A2 (flow); B (node).
+        public (T_Chats Chat, Dictionary<string, int> Flows) NewTree(string username)
+        {
+            ChatbotContext db = Db();
+            var chat = new T_Chats { Username = username, Administrator = Admin };
+            db.T_Chats.Add(chat);
+            db.SaveChanges();
+            var flows = new Dictionary<string, int>();
+            foreach (var (name, parent, category) in new[] { ("A", "", 0), ("A1", "A", 0), ("A1a", "A1", 1), ("A2", "A", 1), ("B", "", 0) })
+            {
+                var flow = new T_Flows
+                {
+                    Chat_ID = chat.ID, Parent = parent == "" ? 0 : flows[parent], Category = category, Name = name, Emoji = "🔹", Prefix = name + " prefijo", Status = 1,
+                    Endpoint = "http://127.0.0.1:9/" + name, Username = name + "-usuario", Password = name + "-clave", Token = "http://127.0.0.1:9/token"
+                };
+                db.T_Flows.Add(flow);
+                db.SaveChanges();
+                flows[name] = flow.ID;
+            }
+            return (chat, flows);
+        }
+
         public async Task<string> Login(string Username = Admin, string Password = "admin")
         {
             Login login = await Client.GetFromJsonAsync<Login>($"api/Authenticator/Login?Username={Username}&Password={Password}");

@@ -138,11 +138,11 @@ namespace Quanovan.Controllers
                     var FlowVariable = await db.T_Variables.Where(u => u.Name == "Flow_Create_Flow_Variable" && u.Chat == Body.Chatusername && u.Flow == "Create" && u.User == Body.Username).FirstOrDefaultAsync();
                     var Flow = await db.T_Flows.Where(u => u.ID == FlowVariable.Number).FirstOrDefaultAsync();
 
-                    List<decimal?> flowids = new List<decimal?>();
-                    List<decimal?> keys = new List<decimal?>();
-                    List<decimal?> newkeys = new List<decimal?>();
-                    flowids.Add((decimal)Flow.ID);
-                    keys = new List<decimal?> { Flow.ID };
+                    List<int?> flowids = new List<int?>();
+                    List<int?> keys = new List<int?>();
+                    List<int?> newkeys = new List<int?>();
+                    flowids.Add(Flow.ID);
+                    keys = new List<int?> { Flow.ID };
                     int counter = 50;
                     do
                     {
@@ -152,17 +152,20 @@ namespace Quanovan.Controllers
                             foreach (var itemkey in Flows)
                             {
                                 var FlowsKeys = await db.T_Flows.Where(u => u.Parent == itemkey.ID).ToListAsync();
-                                if (FlowsKeys.Count > 0) { flowids.Add((decimal)itemkey.ID); newkeys.Add((decimal)itemkey.ID); }
-                                else { flowids.Add((decimal)itemkey.ID); }
+                                if (FlowsKeys.Count > 0) { flowids.Add(itemkey.ID); newkeys.Add(itemkey.ID); }
+                                else { flowids.Add(itemkey.ID); }
                             }
                         }
-                        keys = new List<decimal?>(newkeys); newkeys.Clear();
+                        keys = new List<int?>(newkeys); newkeys.Clear();
                         counter--;
                     } while (keys.Count != 0 && counter > 0);
 
-                    foreach (var item in flowids)
+                    if (Body.Value == "Si")
                     {
-                        await db.T_Flows.Where(u => u.ID == item).ExecuteDeleteAsync();
+                        foreach (var item in flowids)
+                        {
+                            await db.T_Flows.Where(u => u.ID == item).ExecuteDeleteAsync();
+                        }
                     }
 
                     await db.SaveChangesAsync();
