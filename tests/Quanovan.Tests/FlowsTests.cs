@@ -81,6 +81,7 @@ namespace Quanovan.Tests
             answer = await App.Pick("Flows/Process", answer, "Eliminar");
             answer = await App.Pick("Flows/Process", answer, "No");
             Assert.Equal(5, App.Db().T_Flows.Count(u => u.Chat_ID == chat.ID));
+            Assert.Equal("No se elimino el nodo, le gustaria eliminar otro nodo?", TestApp.Said(answer));
 
             answer = await App.Pick("Flows/Process", answer, "Si");
             answer = await App.Pick("Flows/Process", answer, "borrarnodo");

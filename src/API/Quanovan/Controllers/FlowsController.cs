@@ -170,7 +170,7 @@ namespace Quanovan.Controllers
 
                     await db.SaveChangesAsync();
 
-                    answer.Add(new Message { Text = new Message._Text { Text = "Se elimino correctamente el nodo y sus flujos, le gustaria eliminar otro nodo?" } });
+                    answer.Add(new Message { Text = new Message._Text { Text = Body.Value == "Si" ? "Se elimino correctamente el nodo y sus flujos, le gustaria eliminar otro nodo?" : "No se elimino el nodo, le gustaria eliminar otro nodo?" } });
                     Return.Answers = answer; Return.Parameters = new Return.Options { Status = 5 }; Return.Question = new Return.Entry { List = new Return.Entry._List { Options = new List<_List._Options>
                     {
                         new Entry._List._Options { Value = "Si", Text = "Si" }, new Entry._List._Options { Value = "No", Text = "No" }
