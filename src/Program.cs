@@ -1,16 +1,17 @@
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
+using Quanovan.Classes.Middleware;
 using Quanovan.Models;
 using System.Text;
 
 var builder = WebApplication.CreateBuilder(args);
 
-builder.Services.AddControllers();
+builder.Services.AddControllers(options => options.Filters.Add<MessageUser>());
 builder.Services.AddDbContext<ChatbotContext>(options => options.UseSqlite(builder.Configuration.GetConnectionString("Chatbot")));
 
 // LoginController y AuthenticatorController firman con llaves distintas, se aceptan ambas
-string[] Keys = { "<jwt-signing-key-placeholder-at-least-32-bytes-long>", "REPLACE_WITH_JWT_SIGNING_KEY_OF_AT_LEAST_32_BYTES" };
+string[] Keys = { builder.Configuration["Jwt:LoginKey"], builder.Configuration["Jwt:AuthenticatorKey"] };
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
 {
     options.TokenValidationParameters = new TokenValidationParameters

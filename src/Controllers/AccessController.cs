@@ -65,7 +65,7 @@ namespace Quanovan.Controllers
             if (Body.Status == 1)
             {
 
-                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Body.Text).FirstOrDefaultAsync();
+                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Body.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
                 T_Variables? Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Chat" && u.Name == "Chat" && u.User == Body.Username).FirstOrDefaultAsync();
 
@@ -947,7 +947,7 @@ namespace Quanovan.Controllers
             if (Body.Status == 1)
             {
 
-                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Body.Text).FirstOrDefaultAsync();
+                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Body.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
                 T_Variables? Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Remove_Chat" && u.Name == "Chat").FirstOrDefaultAsync();
 

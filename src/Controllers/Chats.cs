@@ -41,6 +41,10 @@ namespace Quanovan.Controllers
             {
                 string Id = Guid.NewGuid().ToString();
                 string ext = Path.GetExtension(Body.FileName);
+                if (!MimeType.GetMimeType(ext).StartsWith("image/"))
+                {
+                    return BadRequest("El archivo no es una imagen");
+                }
                 if (!Directory.Exists(Route))
                 {
                     Directory.CreateDirectory(Route);
@@ -437,7 +441,10 @@ namespace Quanovan.Controllers
                             }
                         });
                     }
-                    New.Avatar = result;
+                    else
+                    {
+                        New.Avatar = result;
+                    }
 
                     await db.SaveChangesAsync();
 
@@ -467,7 +474,10 @@ namespace Quanovan.Controllers
                             }
                         });
                     }
-                    New.Wallpaper = result;
+                    else
+                    {
+                        New.Wallpaper = result;
+                    }
 
                     await db.SaveChangesAsync();
 
@@ -629,13 +639,14 @@ namespace Quanovan.Controllers
 
             if (Body.Status == 1)
             {
-                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Picture" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Picture" && u.Name == "Chat").FirstOrDefaultAsync();
 
                 if (VariableVerify == null)
                 {
                     db.T_Variables.Add(new Quanovan.Models.T_Variables
                     {
                         Chat = Body.Chatusername,
+                        User = Body.Username,
                         Flow = "Picture",
                         Name = "Chat",
                         Number = 0,
@@ -677,7 +688,7 @@ namespace Quanovan.Controllers
                 string api = Environment.GetEnvironmentVariable("QUANOVAN_BACKEND_ENDPOINT") + "/api/Chats/ProfilePicture";
 
                 T_Users Usuario = await db.T_Users.Where(u => u.Username == Body.Username).FirstOrDefaultAsync();
-                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Picture" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Picture" && u.Name == "Chat").FirstOrDefaultAsync();
 
                 var Client = new HttpClient();
 
@@ -710,9 +721,12 @@ namespace Quanovan.Controllers
                     });
                 }
 
-                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text).FirstOrDefaultAsync();
+                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
-                Chat.Avatar = result;
+                if (response.StatusCode == HttpStatusCode.OK)
+                {
+                    Chat.Avatar = result;
+                }
 
                 await db.SaveChangesAsync();
 
@@ -720,7 +734,7 @@ namespace Quanovan.Controllers
                 {
                     Text = new Quanovan.Classes.General.Return.Message._Text
                     {
-                        Text = "Se actualizo la foto del perfil del chat correctamente, le gustaria actualizar otro chat?"
+                        Text = response.StatusCode == HttpStatusCode.OK ? "Se actualizo la foto del perfil del chat correctamente, le gustaria actualizar otro chat?" : "No se actualizo la foto del perfil del chat, le gustaria actualizar otro chat?"
                     }
                 });
                 Response.Answers = Messages;
@@ -858,13 +872,14 @@ namespace Quanovan.Controllers
 
             if (Body.Status == 1)
             {
-                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Cover" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Cover" && u.Name == "Chat").FirstOrDefaultAsync();
 
                 if (VariableVerify == null)
                 {
                     db.T_Variables.Add(new Quanovan.Models.T_Variables
                     {
                         Chat = Body.Chatusername,
+                        User = Body.Username,
                         Flow = "Cover",
                         Name = "Chat",
                         Number = 0,
@@ -906,7 +921,7 @@ namespace Quanovan.Controllers
                 string api = Environment.GetEnvironmentVariable("QUANOVAN_BACKEND_ENDPOINT") + "/api/Chats/CoverPicture";
 
                 T_Users Usuario = await db.T_Users.Where(u => u.Username == Body.Username).FirstOrDefaultAsync();
-                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Cover" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Cover" && u.Name == "Chat").FirstOrDefaultAsync();
 
                 var Client = new HttpClient();
 
@@ -939,9 +954,12 @@ namespace Quanovan.Controllers
                     });
                 }
 
-                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text).FirstOrDefaultAsync();
+                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
-                Chat.Wallpaper = result;
+                if (response.StatusCode == HttpStatusCode.OK)
+                {
+                    Chat.Wallpaper = result;
+                }
 
                 await db.SaveChangesAsync();
 
@@ -949,7 +967,7 @@ namespace Quanovan.Controllers
                 {
                     Text = new Quanovan.Classes.General.Return.Message._Text
                     {
-                        Text = "Se actualizo la foto de portada del chat correctamente, le gustaria actualizar otro chat?"
+                        Text = response.StatusCode == HttpStatusCode.OK ? "Se actualizo la foto de portada del chat correctamente, le gustaria actualizar otro chat?" : "No se actualizo la foto de portada del chat, le gustaria actualizar otro chat?"
                     }
                 });
                 Response.Answers = Messages;
@@ -1087,13 +1105,14 @@ namespace Quanovan.Controllers
 
             if (Body.Status == 1)
             {
-                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Title" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Title" && u.Name == "Chat").FirstOrDefaultAsync();
 
                 if (VariableVerify == null)
                 {
                     db.T_Variables.Add(new Quanovan.Models.T_Variables
                     {
                         Chat = Body.Chatusername,
+                        User = Body.Username,
                         Flow = "Title",
                         Name = "Chat",
                         Number = 0,
@@ -1134,9 +1153,9 @@ namespace Quanovan.Controllers
 
             if (Body.Status == 2)
             {
-                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Title" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Title" && u.Name == "Chat").FirstOrDefaultAsync();
 
-                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text).FirstOrDefaultAsync();
+                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
                 Chat.Title = Body.Text;
 
@@ -1284,13 +1303,14 @@ namespace Quanovan.Controllers
 
             if (Body.Status == 1)
             {
-                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Description" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Description" && u.Name == "Chat").FirstOrDefaultAsync();
 
                 if (VariableVerify == null)
                 {
                     db.T_Variables.Add(new Quanovan.Models.T_Variables
                     {
                         Chat = Body.Chatusername,
+                        User = Body.Username,
                         Flow = "Description",
                         Name = "Chat",
                         Number = 0,
@@ -1331,9 +1351,9 @@ namespace Quanovan.Controllers
 
             if (Body.Status == 2)
             {
-                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Description" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Description" && u.Name == "Chat").FirstOrDefaultAsync();
 
-                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text).FirstOrDefaultAsync();
+                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
                 Chat.Description = Body.Text;
 
@@ -1481,13 +1501,14 @@ namespace Quanovan.Controllers
 
             if (Body.Status == 1)
             {
-                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Welcome" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Welcome" && u.Name == "Chat").FirstOrDefaultAsync();
 
                 if (VariableVerify == null)
                 {
                     db.T_Variables.Add(new Quanovan.Models.T_Variables
                     {
                         Chat = Body.Chatusername,
+                        User = Body.Username,
                         Flow = "Welcome",
                         Name = "Chat",
                         Number = 0,
@@ -1528,9 +1549,9 @@ namespace Quanovan.Controllers
 
             if (Body.Status == 2)
             {
-                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Welcome" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Welcome" && u.Name == "Chat").FirstOrDefaultAsync();
 
-                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text).FirstOrDefaultAsync();
+                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
                 Chat.Welcome = Body.Text;
 
@@ -1678,13 +1699,14 @@ namespace Quanovan.Controllers
 
             if (Body.Status == 1)
             {
-                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Disponible" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Disponible" && u.Name == "Chat").FirstOrDefaultAsync();
 
                 if (VariableVerify == null)
                 {
                     db.T_Variables.Add(new Quanovan.Models.T_Variables
                     {
                         Chat = Body.Chatusername,
+                        User = Body.Username,
                         Flow = "Disponible",
                         Name = "Chat",
                         Number = 0,
@@ -1734,9 +1756,9 @@ namespace Quanovan.Controllers
 
             if (Body.Status == 2)
             {
-                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Disponible" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Disponible" && u.Name == "Chat").FirstOrDefaultAsync();
 
-                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text).FirstOrDefaultAsync();
+                T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
                 if (Body.Value == "Habilitar")
                 {
@@ -1894,13 +1916,14 @@ namespace Quanovan.Controllers
             {
                 T_Chats Chat = await db.T_Chats.Where(u => u.Username == Body.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
-                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Delete" && u.Name == "Chat").FirstOrDefaultAsync();
+                T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Delete" && u.Name == "Chat").FirstOrDefaultAsync();
 
                 if (VariableVerify == null)
                 {
                     db.T_Variables.Add(new Quanovan.Models.T_Variables
                     {
                         Chat = Body.Chatusername,
+                        User = Body.Username,
                         Flow = "Delete",
                         Name = "Chat",
                         Number = Chat.ID,
@@ -1955,7 +1978,7 @@ namespace Quanovan.Controllers
             {
                 if (Body.Value == "Si")
                 {
-                    T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Delete" && u.Name == "Chat").FirstOrDefaultAsync();
+                    T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Delete" && u.Name == "Chat").FirstOrDefaultAsync();
 
                     T_Chats Chat = await db.T_Chats.Where(u => u.ID == Variable_Chat.Number).FirstOrDefaultAsync();
 

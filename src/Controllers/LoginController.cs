@@ -13,6 +13,13 @@ namespace Quanovan.Controllers
     [AllowAnonymous]
     public class LoginController : ControllerBase
     {
+        private readonly IConfiguration Configuration;
+
+        public LoginController(IConfiguration configuration)
+        {
+            Configuration = configuration;
+        }
+
         [HttpPost("[action]")]
         [AllowAnonymous]
         public IActionResult Authenticate([FromBody] Authenticate Body)
@@ -23,12 +30,12 @@ namespace Quanovan.Controllers
                 return BadRequest(new { message = "Username and password are required" });
             }
 
-            if (!(Body.Username == "<api-username>" && Body.Password == "<api-password>"))
+            if (!(Body.Username == Configuration["Api:Username"] && Body.Password == Configuration["Api:Password"]))
             {
                 return Unauthorized(new { message = "Invalid credentials" });
             }
 
-            var key = Encoding.UTF8.GetBytes("<jwt-signing-key-placeholder-at-least-32-bytes-long>"); // Store securely!!
+            var key = Encoding.UTF8.GetBytes(Configuration["Jwt:LoginKey"]); // Store securely!!
             var securityKey = new SymmetricSecurityKey(key);
             var credentials = new SigningCredentials(securityKey, SecurityAlgorithms.HmacSha256);
 

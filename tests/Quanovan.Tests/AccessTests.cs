@@ -115,6 +115,21 @@ namespace Quanovan.Tests
         }
 
         [Fact]
+        public async Task Add_Chat_and_Remove_Chat_refuse_a_chat_of_another_administrator()
+        {
+            ChatbotContext db = App.Db();
+            db.T_Chats.Add(new T_Chats { Username = "ajenobot", Administrator = "otro@localhost" });
+            db.SaveChanges();
+
+            foreach (string action in new[] { "Access/Add_Chat", "Access/Remove_Chat" })
+            {
+                Return answer = await App.Start(action);
+                await Assert.ThrowsAsync<HttpRequestException>(() => App.Type(action, answer, "ajenobot"));
+            }
+            Assert.Empty(App.Db().T_Variables.Where(u => u.Text == "ajenobot"));
+        }
+
+        [Fact]
         public async Task Add_Chat_reports_the_user_whose_mail_failed()
         {
             App.NewTree("chatbot5");

@@ -1,5 +1,6 @@
 using Quanovan.Classes.General;
 using Quanovan.Models;
+using System.Net.Http.Json;
 
 namespace Quanovan.Tests
 {
@@ -68,6 +69,13 @@ namespace Quanovan.Tests
             string file = action == "Picture" ? chat.Avatar : chat.Wallpaper;
             Assert.EndsWith(".gif", file);
             Assert.Equal(content, await App.Client.GetByteArrayAsync($"api/Files/{serve}?imageName={file}"));
+
+            answer = await App.Pick("Chats/" + action, answer, "Si");
+            answer = await App.Pick("Chats/" + action, answer, username);
+            answer = await App.Upload("Chats/" + action, answer, "nota.txt", content);
+            Assert.StartsWith("Ocurrio un error durante la carga de la fotografia\nNo se actualizo la foto", TestApp.Said(answer));
+            chat = Chat(username);
+            Assert.Equal(file, action == "Picture" ? chat.Avatar : chat.Wallpaper);
         }
 
         [Theory]
@@ -88,6 +96,27 @@ namespace Quanovan.Tests
             var fields = new Dictionary<string, string> { ["Title"] = chat.Title, ["Description"] = chat.Description, ["Welcome"] = chat.Welcome };
             Assert.Equal("Nuevo " + action, fields[action]);
             Assert.Equal(2, fields.Values.Count(v => v != "Nuevo " + action));
+        }
+
+        [Fact]
+        public async Task Title_changes_only_the_chat_its_own_administrator_chose()
+        {
+            NewChat("mibot");
+            ChatbotContext db = App.Db();
+            db.T_Chats.Add(new T_Chats { Username = "suyobot", Title = "Titulo", Administrator = "otro@localhost" });
+            db.SaveChanges();
+            HttpClient other = await App.LoginOther("otro@localhost");
+
+            Return answer = await App.Start("Chats/Title");
+            answer = await App.Pick("Chats/Title", answer, "mibot");
+            var otherBody = new Message { Status = 1, Username = "otro@localhost", Chatusername = "quanovan", Text = "suyobot" };
+            (await other.PostAsJsonAsync("api/Chats/Title", otherBody)).EnsureSuccessStatusCode();
+            await App.Type("Chats/Title", answer, "Titulo mio");
+            Assert.Equal(("Titulo mio", "Titulo"), (Chat("mibot").Title, Chat("suyobot").Title));
+
+            answer = await App.Type("Chats/Title", await App.Start("Chats/Title"), "suyobot");
+            await Assert.ThrowsAsync<HttpRequestException>(() => App.Type("Chats/Title", answer, "Titulo ajeno"));
+            Assert.Equal("Titulo", Chat("suyobot").Title);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using Quanovan.Classes.General;
 using Quanovan.Models;
+using System.Net.Http.Json;
 
 namespace Quanovan.Tests
 {
@@ -27,6 +28,9 @@ namespace Quanovan.Tests
             var chat = new T_Chats { Username = "crearbot", Administrator = TestApp.Admin };
             db.T_Chats.Add(chat);
             db.SaveChanges();
+
+            var otherBody = new Message { Status = 0, Username = "otro@localhost", Chatusername = "quanovan" };
+            Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await App.Client.PostAsJsonAsync("api/Flows/Create", otherBody)).StatusCode);
 
             Return answer = await App.Start("Flows/Create");
             answer = await App.Pick("Flows/Create", answer, "crearbot");

@@ -1,3 +1,4 @@
+using Quanovan.Classes.Authenticator;
 using Quanovan.Classes.Middleware;
 using System.Net;
 using System.Net.Http.Headers;
@@ -25,6 +26,32 @@ namespace Quanovan.Tests
 
             Assert.Equal(HttpStatusCode.BadRequest, (await App.Client.PostAsJsonAsync("api/Login/Authenticate", new { Username = "<api-username>" })).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await App.Client.PostAsJsonAsync("api/Login/Authenticate", new { Username = "<api-username>", Password = "otra" })).StatusCode);
+        }
+
+        [Fact]
+        public async Task Credentials_and_signing_keys_are_read_from_the_settings()
+        {
+            var credentials = new { Username = "<api-username>", Password = "<api-password>" };
+            HttpResponseMessage api = await App.Client.PostAsJsonAsync("api/Login/Authenticate", credentials);
+            Login admin = await App.Client.GetFromJsonAsync<Login>("api/Authenticator/Login?Username=admin@localhost&Password=admin");
+            var tokens = new List<string> { await api.Content.ReadAsStringAsync(), admin.Token };
+            using var rotated = new TestApp(new Dictionary<string, string>
+            {
+                ["Api:Password"] = "rotada",
+                ["Jwt:LoginKey"] = "otra-llave-para-los-tokens-del-api-0123456789",
+                ["Jwt:AuthenticatorKey"] = "otra-llave-para-los-tokens-de-usuario-0123456789"
+            });
+
+            Assert.Equal(HttpStatusCode.Unauthorized, (await rotated.Client.PostAsJsonAsync("api/Login/Authenticate", credentials)).StatusCode);
+            HttpResponseMessage ok = await rotated.Client.PostAsJsonAsync("api/Login/Authenticate", new { Username = "<api-username>", Password = "rotada" });
+            tokens.Add(await ok.Content.ReadAsStringAsync());
+            tokens.Add(await rotated.Login());
+            foreach (var (token, accepted) in tokens.Zip(new[] { false, false, true, true }))
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, "api/Profile/GetProfile?Username=" + TestApp.Admin);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                Assert.Equal(accepted ? HttpStatusCode.OK : HttpStatusCode.Unauthorized, (await rotated.Client.SendAsync(request)).StatusCode);
+            }
         }
 
         [Fact]

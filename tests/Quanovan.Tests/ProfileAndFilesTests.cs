@@ -35,6 +35,7 @@ namespace Quanovan.Tests
             Assert.EndsWith(".png", name);
             Assert.Equal(content, await App.Client.GetByteArrayAsync($"api/Files/{serve}?imageName={name}"));
             Assert.Equal(HttpStatusCode.NotFound, (await App.Client.GetAsync($"api/Files/{serve}?imageName=otra.png")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await App.Client.PutAsJsonAsync("api/Profile/" + upload, new Picture { FileName = "yo.txt", Content = content })).StatusCode);
         }
 
         [Theory]

@@ -22,10 +22,22 @@ namespace Quanovan.Tests
         public readonly HttpClient Client;
         private readonly string database;
 
-        public TestApp()
+        public TestApp() : this(new Dictionary<string, string>())
+        {
+        }
+
+        internal TestApp(Dictionary<string, string> settings)
         {
             database = Path.Combine(AppContext.BaseDirectory, "test-" + Guid.NewGuid().ToString("N") + ".db");
-            Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:Chatbot", "Data Source=" + database));
+            settings["ConnectionStrings:Chatbot"] = "Data Source=" + database;
+            settings["urls"] = "http://127.0.0.1:0";
+            Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
+            {
+                foreach (var (key, value) in settings)
+                {
+                    b.UseSetting(key, value);
+                }
+            });
             Factory.UseKestrel(0);
             Factory.StartServer();
             Client = Factory.CreateClient();
@@ -85,6 +97,21 @@ namespace Quanovan.Tests
             Login login = await Client.GetFromJsonAsync<Login>($"api/Authenticator/Login?Username={Username}&Password={Password}");
             Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.Token);
             return login.Token;
+        }
+
+        // Another administrator with access to the meta chat, logged in on a client of their own.
+        public async Task<HttpClient> LoginOther(string username)
+        {
+            ChatbotContext db = Db();
+            var user = new T_Users { Username = username, Password = "clave" };
+            db.T_Users.Add(user);
+            db.SaveChanges();
+            db.T_Chats_Access.Add(new T_Chats_Access { Chat_ID = 1, User_ID = user.ID });
+            db.SaveChanges();
+            HttpClient client = Factory.CreateClient();
+            Login login = await client.GetFromJsonAsync<Login>($"api/Authenticator/Login?Username={username}&Password=clave");
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.Token);
+            return client;
         }
 
         public Task<Return> Start(string action) => Send(action, 0, null, null);

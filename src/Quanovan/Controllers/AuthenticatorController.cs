@@ -22,10 +22,12 @@ namespace Quanovan.Controllers
     public class AuthenticatorController : ControllerBase
     {
         private readonly ChatbotContext db;
+        private readonly IConfiguration Configuration;
 
-        public AuthenticatorController(ChatbotContext context)
+        public AuthenticatorController(ChatbotContext context, IConfiguration configuration)
         {
             db = context;
+            Configuration = configuration;
         }
 
         [HttpGet("[action]")]
@@ -42,7 +44,7 @@ namespace Quanovan.Controllers
             {
                 return Unauthorized("No cuentas con acceso a ningun chat bot");
             }
-            var key = "REPLACE_WITH_JWT_SIGNING_KEY_OF_AT_LEAST_32_BYTES";
+            var key = Configuration["Jwt:AuthenticatorKey"];
             var securityKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key));
             var credentials = new SigningCredentials(securityKey, SecurityAlgorithms.HmacSha256);
 
@@ -50,7 +52,7 @@ namespace Quanovan.Controllers
             var token = new JwtSecurityToken(
                 issuer: "Quanovan",
                 audience: "Quanovan.website",
-                claims: null,
+                claims: new[] { new Claim(ClaimTypes.Name, Validation.Username) },
                 expires: DateTime.UtcNow.AddHours(24),
                 signingCredentials: credentials
             );
@@ -88,7 +90,7 @@ namespace Quanovan.Controllers
             {
                 return Unauthorized("No cuentas con acceso a ningun chat bot");
             }
-            var key = "REPLACE_WITH_JWT_SIGNING_KEY_OF_AT_LEAST_32_BYTES";
+            var key = Configuration["Jwt:AuthenticatorKey"];
             var securityKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key));
             var credentials = new SigningCredentials(securityKey, SecurityAlgorithms.HmacSha256);
 
@@ -96,7 +98,7 @@ namespace Quanovan.Controllers
             var tokenJWT = new JwtSecurityToken(
                 issuer: "Quanovan",
                 audience: "Quanovan.website",
-                claims: null,
+                claims: new[] { new Claim(ClaimTypes.Name, Validation.Username) },
                 expires: DateTime.UtcNow.AddHours(24),
                 signingCredentials: credentials
             );
@@ -120,7 +122,7 @@ namespace Quanovan.Controllers
             {
                 try
                 {
-                    var response = await httpClient.GetAsync($"https://graph.facebook.com/me?fields=email&access_token={Body.AccessToken}");
+                    var response = await httpClient.GetAsync($"https://graph.facebook.com/me?fields=email&access_token={Uri.EscapeDataString(Body.AccessToken)}");
                     response.EnsureSuccessStatusCode();
                     var responseString = await response.Content.ReadAsStringAsync();
                     dynamic data = JsonConvert.DeserializeObject(responseString);
@@ -142,7 +144,7 @@ namespace Quanovan.Controllers
             {
                 return Unauthorized("No cuentas con acceso a ningun chat bot");
             }
-            var key = "REPLACE_WITH_JWT_SIGNING_KEY_OF_AT_LEAST_32_BYTES";
+            var key = Configuration["Jwt:AuthenticatorKey"];
             var securityKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key));
             var credentials = new SigningCredentials(securityKey, SecurityAlgorithms.HmacSha256);
 
@@ -150,7 +152,7 @@ namespace Quanovan.Controllers
             var token = new JwtSecurityToken(
                 issuer: "Quanovan",
                 audience: "Quanovan.website",
-                claims: null,
+                claims: new[] { new Claim(ClaimTypes.Name, Validation.Username) },
                 expires: DateTime.UtcNow.AddHours(24),
                 signingCredentials: credentials
             );

@@ -10,7 +10,7 @@ namespace Quanovan.Controllers
         [HttpGet("[action]")]
         public IActionResult GetFile(string fileName)
         {
-            string filePath = Path.Combine("Files", fileName);
+            string filePath = Path.Combine("Files", Path.GetFileName(fileName));
 
             if (!System.IO.File.Exists(filePath))
             {
@@ -27,7 +27,7 @@ namespace Quanovan.Controllers
         [HttpGet("[action]")]
         public IActionResult GetPicture(string imageName)
         {
-            string filePath = Path.Combine("Files", imageName);
+            string filePath = Path.Combine("Files", Path.GetFileName(imageName));
             // Obtener el MIME Type del archivo
             string mimeType = MimeType.GetMimeType(filePath);
             if (!System.IO.File.Exists(filePath))
@@ -43,7 +43,7 @@ namespace Quanovan.Controllers
         [HttpGet("[action]")]
         public IActionResult GetPdf(string fileName)
         {
-            string filePath = Path.Combine("Files", fileName);
+            string filePath = Path.Combine("Files", Path.GetFileName(fileName));
             // Obtener el MIME Type del archivo
             string mimeType = MimeType.GetMimeType(filePath);
             if (!System.IO.File.Exists(filePath))
@@ -60,7 +60,7 @@ namespace Quanovan.Controllers
         [HttpGet("[action]")]
         public IActionResult GetAudio(string fileName)
         {
-            string filePath = Path.Combine("Files", fileName);
+            string filePath = Path.Combine("Files", Path.GetFileName(fileName));
             // Obtener el MIME Type del archivo
             string mimeType = MimeType.GetMimeType(filePath);
             if (!System.IO.File.Exists(filePath))
@@ -77,7 +77,7 @@ namespace Quanovan.Controllers
         [HttpGet("[action]")]
         public IActionResult GetVideo(string fileName)
         {
-            string filePath = Path.Combine("Files", fileName);
+            string filePath = Path.Combine("Files", Path.GetFileName(fileName));
 
             // Obtener el tipo MIME del archivo
             string mimeType = MimeType.GetMimeType(filePath);
@@ -96,7 +96,7 @@ namespace Quanovan.Controllers
         [HttpGet("[action]")]
         public IActionResult GetProfilePicture(string imageName)
         {
-            string filePath = Path.Combine("Users", "Profile", imageName);
+            string filePath = Path.Combine("Users", "Profile", Path.GetFileName(imageName));
 
             if (!System.IO.File.Exists(filePath))
             {
@@ -111,7 +111,7 @@ namespace Quanovan.Controllers
         [HttpGet("[action]")]
         public IActionResult GetCoverPicture(string imageName)
         {
-            string filePath = Path.Combine("Users", "Cover", imageName);
+            string filePath = Path.Combine("Users", "Cover", Path.GetFileName(imageName));
 
             if (!System.IO.File.Exists(filePath))
             {
@@ -127,7 +127,7 @@ namespace Quanovan.Controllers
         [HttpGet("[action]")]
         public IActionResult GetChatProfilePicture(string imageName)
         {
-            string filePath = Path.Combine("Chats", "Profile", imageName);
+            string filePath = Path.Combine("Chats", "Profile", Path.GetFileName(imageName));
 
             if (!System.IO.File.Exists(filePath))
             {
@@ -142,7 +142,7 @@ namespace Quanovan.Controllers
         [HttpGet("[action]")]
         public IActionResult GetChatCoverPicture(string imageName)
         {
-            string filePath = Path.Combine("Chats", "Cover", imageName);
+            string filePath = Path.Combine("Chats", "Cover", Path.GetFileName(imageName));
 
             if (!System.IO.File.Exists(filePath))
             {

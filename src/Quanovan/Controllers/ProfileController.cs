@@ -41,6 +41,10 @@ namespace Quanovan.Controllers
             {
                 string Id = Guid.NewGuid().ToString(); 
                 string ext = Path.GetExtension(Body.FileName); 
+                if (!MimeType.GetMimeType(ext).StartsWith("image/"))
+                {
+                    return BadRequest("El archivo no es una imagen");
+                }
                 string Route = "Users/Profile";
                 if (!Directory.Exists(Route))
                 {
@@ -64,6 +68,10 @@ namespace Quanovan.Controllers
             {
                 string Id = Guid.NewGuid().ToString();
                 string ext = Path.GetExtension(Body.FileName);
+                if (!MimeType.GetMimeType(ext).StartsWith("image/"))
+                {
+                    return BadRequest("El archivo no es una imagen");
+                }
                 string Route = "Users/Cover";
                 if (!Directory.Exists(Route))
                 {

@@ -230,12 +230,14 @@ namespace Quanovan.Classes.Chats
 
                 if (Body.Helper != null)
                 {
+                    Helper = "";
+
                     if (Body.Helper.Remove)
                     {
                         ChatUser.Helper = null;
                     }
 
-                    if (Body.Helper.Append)
+                    if (Body.Helper.Append && ChatUser.Helper != null)
                     {
                         Helper = Encoding.UTF8.GetString(ChatUser.Helper);
                     }
