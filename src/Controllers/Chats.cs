@@ -450,13 +450,13 @@ namespace Quanovan.Controllers
 
                     string apiWallpaper = Environment.GetEnvironmentVariable("QUANOVAN_BACKEND_ENDPOINT") + "/api/Chats/CoverPicture";
 
-                    Quanovan.Classes.Profile.ChatPicture Picture2 = new Quanovan.Classes.Profile.ChatPicture
+                    Quanovan.Classes.Profile.ChatPicture Wallpaper = new Quanovan.Classes.Profile.ChatPicture
                     {
                         FileName = VariableWallpaper.Text,
                         Content = VariableWallpaper.Generic
                     };
 
-                    serialize = JsonConvert.SerializeObject(Picture2);
+                    serialize = JsonConvert.SerializeObject(Wallpaper);
                     content = new StringContent(serialize, Encoding.UTF8, "application/json");
                     result = "";
 

@@ -24,7 +24,7 @@ namespace Quanovan.Controllers
     public partial class FlowsController : ControllerBase
     {
         [HttpPost("Process")]
-        public async Task<IActionResult> Post([FromBody] Quanovan.Classes.General.Message Body)
+        public async Task<IActionResult> Process([FromBody] Quanovan.Classes.General.Message Body)
         {
             List<Message> answer = new List<Message>();
             List<Entry._List._Options> options = new List<Entry._List._Options>();

@@ -491,7 +491,7 @@ namespace Quanovan.Controllers
                 {
                     Text = new Return.Message._Text
                     {
-                        Text = $"Ocurrio un error en el flujo {Ex.Message.ToString()}<br><br>Flujo finalizado, puede comenzar de nuevo",
+                        Text = $"Ocurrio un error en el flujo {Ex.Message}<br><br>Flujo finalizado, puede comenzar de nuevo",
                     },
                 });
                 Response.Answers = Messages;
