@@ -67,6 +67,23 @@ namespace Quanovan.Controllers
 
                 T_Chats Chat = await db.T_Chats.Where(u => u.Username == Body.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
+                if (Chat == null)
+                {
+                    Messages.Add(new Return.Message()
+                    {
+                        Text = new Return.Message._Text()
+                        {
+                            Text = "Flujo finalizado, puede comenzar de nuevo"
+                        }
+                    });
+                    Response.Answers = Messages;
+                    Response.Parameters = new Return.Options()
+                    {
+                        Status = -1
+                    };
+                    return Ok(Response);
+                }
+
                 T_Variables? Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.Flow == "Chat" && u.Name == "Chat" && u.User == Body.Username).FirstOrDefaultAsync();
 
                 if (Variable_Chat == null)
@@ -948,6 +965,23 @@ namespace Quanovan.Controllers
             {
 
                 T_Chats Chat = await db.T_Chats.Where(u => u.Username == Body.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
+
+                if (Chat == null)
+                {
+                    Messages.Add(new Return.Message()
+                    {
+                        Text = new Return.Message._Text()
+                        {
+                            Text = "Flujo finalizado, puede comenzar de nuevo"
+                        }
+                    });
+                    Response.Answers = Messages;
+                    Response.Parameters = new Return.Options()
+                    {
+                        Status = -1
+                    };
+                    return Ok(Response);
+                }
 
                 T_Variables? Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Remove_Chat" && u.Name == "Chat").FirstOrDefaultAsync();
 

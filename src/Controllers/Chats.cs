@@ -411,7 +411,7 @@ namespace Quanovan.Controllers
 
                     T_Users Usuario = await db.T_Users.Where(u => u.Username == Body.Username).FirstOrDefaultAsync();
 
-                    var Client = new HttpClient();
+                    using var Client = new HttpClient();
 
                     Client.Timeout = TimeSpan.FromSeconds(1200);
 
@@ -690,7 +690,7 @@ namespace Quanovan.Controllers
                 T_Users Usuario = await db.T_Users.Where(u => u.Username == Body.Username).FirstOrDefaultAsync();
                 T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Picture" && u.Name == "Chat").FirstOrDefaultAsync();
 
-                var Client = new HttpClient();
+                using var Client = new HttpClient();
 
                 Client.Timeout = TimeSpan.FromSeconds(1200);
 
@@ -722,6 +722,23 @@ namespace Quanovan.Controllers
                 }
 
                 T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
+
+                if (Chat == null)
+                {
+                    Messages.Add(new Quanovan.Classes.General.Return.Message
+                    {
+                        Text = new Quanovan.Classes.General.Return.Message._Text
+                        {
+                            Text = "Flujo finalizado, puede comenzar de nuevo"
+                        }
+                    });
+                    Response.Answers = Messages;
+                    Response.Parameters = new Quanovan.Classes.General.Return.Options
+                    {
+                        Status = -1
+                    };
+                    return Ok(Response);
+                }
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -923,7 +940,7 @@ namespace Quanovan.Controllers
                 T_Users Usuario = await db.T_Users.Where(u => u.Username == Body.Username).FirstOrDefaultAsync();
                 T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Cover" && u.Name == "Chat").FirstOrDefaultAsync();
 
-                var Client = new HttpClient();
+                using var Client = new HttpClient();
 
                 Client.Timeout = TimeSpan.FromSeconds(1200);
 
@@ -955,6 +972,23 @@ namespace Quanovan.Controllers
                 }
 
                 T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
+
+                if (Chat == null)
+                {
+                    Messages.Add(new Quanovan.Classes.General.Return.Message
+                    {
+                        Text = new Quanovan.Classes.General.Return.Message._Text
+                        {
+                            Text = "Flujo finalizado, puede comenzar de nuevo"
+                        }
+                    });
+                    Response.Answers = Messages;
+                    Response.Parameters = new Quanovan.Classes.General.Return.Options
+                    {
+                        Status = -1
+                    };
+                    return Ok(Response);
+                }
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -1157,6 +1191,23 @@ namespace Quanovan.Controllers
 
                 T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
+                if (Chat == null)
+                {
+                    Messages.Add(new Quanovan.Classes.General.Return.Message
+                    {
+                        Text = new Quanovan.Classes.General.Return.Message._Text
+                        {
+                            Text = "Flujo finalizado, puede comenzar de nuevo"
+                        }
+                    });
+                    Response.Answers = Messages;
+                    Response.Parameters = new Quanovan.Classes.General.Return.Options
+                    {
+                        Status = -1
+                    };
+                    return Ok(Response);
+                }
+
                 Chat.Title = Body.Text;
 
                 await db.SaveChangesAsync();
@@ -1355,6 +1406,23 @@ namespace Quanovan.Controllers
 
                 T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
+                if (Chat == null)
+                {
+                    Messages.Add(new Quanovan.Classes.General.Return.Message
+                    {
+                        Text = new Quanovan.Classes.General.Return.Message._Text
+                        {
+                            Text = "Flujo finalizado, puede comenzar de nuevo"
+                        }
+                    });
+                    Response.Answers = Messages;
+                    Response.Parameters = new Quanovan.Classes.General.Return.Options
+                    {
+                        Status = -1
+                    };
+                    return Ok(Response);
+                }
+
                 Chat.Description = Body.Text;
 
                 await db.SaveChangesAsync();
@@ -1552,6 +1620,23 @@ namespace Quanovan.Controllers
                 T_Variables Variable_Chat = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Welcome" && u.Name == "Chat").FirstOrDefaultAsync();
 
                 T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
+
+                if (Chat == null)
+                {
+                    Messages.Add(new Quanovan.Classes.General.Return.Message
+                    {
+                        Text = new Quanovan.Classes.General.Return.Message._Text
+                        {
+                            Text = "Flujo finalizado, puede comenzar de nuevo"
+                        }
+                    });
+                    Response.Answers = Messages;
+                    Response.Parameters = new Quanovan.Classes.General.Return.Options
+                    {
+                        Status = -1
+                    };
+                    return Ok(Response);
+                }
 
                 Chat.Welcome = Body.Text;
 
@@ -1760,6 +1845,23 @@ namespace Quanovan.Controllers
 
                 T_Chats Chat = await db.T_Chats.Where(u => u.Username == Variable_Chat.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
 
+                if (Chat == null)
+                {
+                    Messages.Add(new Quanovan.Classes.General.Return.Message
+                    {
+                        Text = new Quanovan.Classes.General.Return.Message._Text
+                        {
+                            Text = "Flujo finalizado, puede comenzar de nuevo"
+                        }
+                    });
+                    Response.Answers = Messages;
+                    Response.Parameters = new Quanovan.Classes.General.Return.Options
+                    {
+                        Status = -1
+                    };
+                    return Ok(Response);
+                }
+
                 if (Body.Value == "Habilitar")
                 {
                     Chat.Status = 1;
@@ -1915,6 +2017,23 @@ namespace Quanovan.Controllers
             if (Body.Status == 1)
             {
                 T_Chats Chat = await db.T_Chats.Where(u => u.Username == Body.Text && u.Administrator == Body.Username).FirstOrDefaultAsync();
+
+                if (Chat == null)
+                {
+                    Messages.Add(new Quanovan.Classes.General.Return.Message
+                    {
+                        Text = new Quanovan.Classes.General.Return.Message._Text
+                        {
+                            Text = "Flujo finalizado, puede comenzar de nuevo"
+                        }
+                    });
+                    Response.Answers = Messages;
+                    Response.Parameters = new Quanovan.Classes.General.Return.Options
+                    {
+                        Status = -1
+                    };
+                    return Ok(Response);
+                }
 
                 T_Variables VariableVerify = await db.T_Variables.Where(u => u.Chat == Body.Chatusername && u.User == Body.Username && u.Flow == "Delete" && u.Name == "Chat").FirstOrDefaultAsync();
 

@@ -124,7 +124,8 @@ namespace Quanovan.Tests
             foreach (string action in new[] { "Access/Add_Chat", "Access/Remove_Chat" })
             {
                 Return answer = await App.Start(action);
-                await Assert.ThrowsAsync<HttpRequestException>(() => App.Type(action, answer, "ajenobot"));
+                answer = await App.Type(action, answer, "ajenobot");
+                Assert.Equal(("Flujo finalizado, puede comenzar de nuevo", -1), (TestApp.Said(answer), answer.Parameters.Status));
             }
             Assert.Empty(App.Db().T_Variables.Where(u => u.Text == "ajenobot"));
         }

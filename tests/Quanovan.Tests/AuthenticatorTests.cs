@@ -40,7 +40,7 @@ namespace Quanovan.Tests
             HttpResponseMessage google = await App.Client.PostAsJsonAsync("api/Authenticator/Google", new GoogleSignInData { credential = "no-es-un-jwt" });
             HttpResponseMessage facebook = await App.Client.PostAsJsonAsync("api/Authenticator/Facebook", new FacebookSignInData { AccessToken = "no-es-un-token" });
 
-            Assert.False(google.IsSuccessStatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, google.StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, facebook.StatusCode);
             Assert.Equal(tokens, App.Db().T_Users.Select(u => u.Token).ToArray());
         }

@@ -115,7 +115,8 @@ namespace Quanovan.Tests
             Assert.Equal(("Titulo mio", "Titulo"), (Chat("mibot").Title, Chat("suyobot").Title));
 
             answer = await App.Type("Chats/Title", await App.Start("Chats/Title"), "suyobot");
-            await Assert.ThrowsAsync<HttpRequestException>(() => App.Type("Chats/Title", answer, "Titulo ajeno"));
+            answer = await App.Type("Chats/Title", answer, "Titulo ajeno");
+            Assert.Equal(("Flujo finalizado, puede comenzar de nuevo", -1), (TestApp.Said(answer), answer.Parameters.Status));
             Assert.Equal("Titulo", Chat("suyobot").Title);
         }
 
@@ -152,6 +153,8 @@ namespace Quanovan.Tests
             db.SaveChanges();
 
             Return answer = await App.Start("Chats/Delete");
+            Return missing = await App.Type("Chats/Delete", answer, "nobot");
+            Assert.Equal(("Flujo finalizado, puede comenzar de nuevo", -1), (TestApp.Said(missing), missing.Parameters.Status));
             answer = await App.Pick("Chats/Delete", answer, "borrarbot");
             Return kept = await App.Pick("Chats/Delete", answer, "No");
             Assert.Equal("No se elimino el chat, le gustaria eliminar otro chat?", TestApp.Said(kept));

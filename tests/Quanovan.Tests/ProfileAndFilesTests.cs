@@ -19,6 +19,8 @@ namespace Quanovan.Tests
 
             Assert.Equal(TestApp.Admin, profile.Username);
             Assert.Equal("Administrador", profile.Name);
+            Assert.Equal(HttpStatusCode.NotFound, (await App.Client.GetAsync("api/Profile/GetProfile?Username=nadie@localhost")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await App.Client.GetAsync("api/Profile/GetProfile")).StatusCode);
         }
 
         [Theory]

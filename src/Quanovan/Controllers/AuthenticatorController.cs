@@ -79,7 +79,15 @@ namespace Quanovan.Controllers
                 Audience = new List<string>() { clientId }
             };
             var token = Body.credential;
-            var payload = GoogleJsonWebSignature.ValidateAsync(token, settings).Result;
+            GoogleJsonWebSignature.Payload payload;
+            try
+            {
+                payload = await GoogleJsonWebSignature.ValidateAsync(token, settings);
+            }
+            catch (InvalidJwtException)
+            {
+                return Unauthorized("Credenciales invalidas");
+            }
             var Validation = await db.T_Users.Where(u => u.Username == payload.Email).FirstOrDefaultAsync();
             if (Validation == null)
             {

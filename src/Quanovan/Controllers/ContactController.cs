@@ -30,13 +30,13 @@ namespace Quanovan.Controllers
                 string Port = (await db.T_Parameters.Where(u => u.Name == "SMTPPORT").FirstOrDefaultAsync()).Value;
                 string Server = (await db.T_Parameters.Where(u => u.Name == "SMTPSERVER").FirstOrDefaultAsync()).Value;
                 string Sender = (await db.T_Parameters.Where(u => u.Name == "SMTPSENDER").FirstOrDefaultAsync()).Value;
-                SmtpClient smtp = new SmtpClient(Server)
+                using SmtpClient smtp = new SmtpClient(Server)
                 {
                     Port = Convert.ToInt32(Port), 
                     Credentials = new System.Net.NetworkCredential(Username, Password), 
                     EnableSsl = true 
                 };
-                MailMessage Email = new MailMessage()
+                using MailMessage Email = new MailMessage()
                 {
                     From = new MailAddress(Sender), 
                     Subject = formData.Asunto, 

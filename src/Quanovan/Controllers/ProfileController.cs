@@ -27,6 +27,10 @@ namespace Quanovan.Controllers
         {
             LoadProfile Profile = new LoadProfile(); 
             var Validation = await db.T_Users.Where(u => u.Username == Username).FirstOrDefaultAsync();
+            if (Validation == null)
+            {
+                return NotFound();
+            }
             Profile.Name = Validation.Display_Name;
             Profile.Picture = Validation.Picture;
             Profile.Username = Validation.Username;

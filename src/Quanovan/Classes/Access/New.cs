@@ -36,13 +36,13 @@ namespace Quanovan.Classes.Access
 
                 await db.SaveChangesAsync();
 
-                SmtpClient smtp = new SmtpClient(Email.Host)
+                using SmtpClient smtp = new SmtpClient(Email.Host)
                 {
                     Port = Convert.ToInt32(Email.Port),
                     Credentials = new System.Net.NetworkCredential(Email.User, Email.Password),
                     EnableSsl = true
                 };
-                MailMessage Mail = new MailMessage()
+                using MailMessage Mail = new MailMessage()
                 {
                     From = new MailAddress(Email.Adress),
                     Subject = "Acceso a chat bot",

@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Web;
 using static Quanovan.Classes.Chats.Return.Entry;
 
 namespace Quanovan.Classes.Chats
@@ -439,7 +441,7 @@ namespace Quanovan.Classes.Chats
 
                         if (Body.Question.Input.Text != null)
                         {
-                            Input = $"<input style=\"color:var(--reply-text)\" id=\"Message\" value='{Body.Question.Input.Text.Value}' class=\"tyn-chat-form-input\" type=\"text\" placeholder=\"{Body.Question.Input.Text.Placeholder}\">";
+                            Input = $"<input style=\"color:var(--reply-text)\" id=\"Message\" value='{WebUtility.HtmlEncode(Body.Question.Input.Text.Value)}' class=\"tyn-chat-form-input\" type=\"text\" placeholder=\"{Body.Question.Input.Text.Placeholder}\">";
                         }
 
                         else if (Body.Question.Input.Number != null)
@@ -464,7 +466,7 @@ namespace Quanovan.Classes.Chats
 
                         else if (Body.Question.Input.Password != null)
                         {
-                            Input = $"<input style=\"color:var(--reply-text)\" id=\"Message\" value='{Body.Question.Input.Password.Value}' class=\"tyn-chat-form-input\" type=\"password\" placeholder=\"{Body.Question.Input.Password.Placeholder}\">";
+                            Input = $"<input style=\"color:var(--reply-text)\" id=\"Message\" value='{WebUtility.HtmlEncode(Body.Question.Input.Password.Value)}' class=\"tyn-chat-form-input\" type=\"password\" placeholder=\"{Body.Question.Input.Password.Placeholder}\">";
                         }
                     }
 
@@ -539,7 +541,7 @@ namespace Quanovan.Classes.Chats
                                 {
                                     _Option.Value = _Option.Text;
                                 }
-                                Input = Input + $"<li onclick=\"message('{_Option.Value}','{_Option.Text}')\" data-value=\"{_Option.Value}\" style=\"text-align: center; cursor:pointer; border-bottom: 1px solid var(--form-bg);min-height:44px;display: flex;align-items:center;justify-content:center\">{_Option.Text}</li>";
+                                Input = Input + $"<li onclick=\"message('{HttpUtility.JavaScriptStringEncode(_Option.Value)}','{HttpUtility.JavaScriptStringEncode(_Option.Text)}')\" data-value=\"{_Option.Value}\" style=\"text-align: center; cursor:pointer; border-bottom: 1px solid var(--form-bg);min-height:44px;display: flex;align-items:center;justify-content:center\">{_Option.Text}</li>";
                             }
 
                             Input += "</ul>";
@@ -557,7 +559,7 @@ namespace Quanovan.Classes.Chats
                                 {
                                     _Option.Value = _Option.Text;
                                 }
-                                Input = Input + $"<button onclick=\"message('{_Option.Value}','{_Option.Text}')\" style=\"border-right: 1px solid var(--form-bg);height:44px; border-bottom: 1px solid var(--form-bg); border-radius: 5px; margin-left: 0;\">" +
+                                Input = Input + $"<button onclick=\"message('{HttpUtility.JavaScriptStringEncode(_Option.Value)}','{HttpUtility.JavaScriptStringEncode(_Option.Text)}')\" style=\"border-right: 1px solid var(--form-bg);height:44px; border-bottom: 1px solid var(--form-bg); border-radius: 5px; margin-left: 0;\">" +
                                    $"{_Option.Text}" +
                                    $"</button>\r\n";
                             }
@@ -577,7 +579,7 @@ namespace Quanovan.Classes.Chats
                                 {
                                     _Option.Value = _Option.Text;
                                 }
-                                Input = Input + $"<button onclick=\"message('{_Option.Value}','{_Option.Text}')\" style=\"border-right: 1px solid var(--form-bg);height:44px; border-bottom: 1px solid var(--form-bg); border-radius: 5px; margin-left: 0; white-space: nowrap;\">" +
+                                Input = Input + $"<button onclick=\"message('{HttpUtility.JavaScriptStringEncode(_Option.Value)}','{HttpUtility.JavaScriptStringEncode(_Option.Text)}')\" style=\"border-right: 1px solid var(--form-bg);height:44px; border-bottom: 1px solid var(--form-bg); border-radius: 5px; margin-left: 0; white-space: nowrap;\">" +
                                     $"{_Option.Text}" +
                                     $"</button>\r\n";
                             }
@@ -692,7 +694,7 @@ namespace Quanovan.Classes.Chats
                             {
                                 if (Entrie.Response.Input.Text != null)
                                 {
-                                    Elemet = $"<input name=\"name\" style=\"color:var(--reply-text)\" value='{Entrie.Response.Input.Text.Value}' class=\"tyn-chat-form-input\" type=\"text\" placeholder=\"{Entrie.Response.Input.Text.Placeholder}\">";
+                                    Elemet = $"<input name=\"name\" style=\"color:var(--reply-text)\" value='{WebUtility.HtmlEncode(Entrie.Response.Input.Text.Value)}' class=\"tyn-chat-form-input\" type=\"text\" placeholder=\"{Entrie.Response.Input.Text.Placeholder}\">";
                                 }
 
                                 else if (Entrie.Response.Input.Number != null)
@@ -717,7 +719,7 @@ namespace Quanovan.Classes.Chats
 
                                 else if (Entrie.Response.Input.Password != null)
                                 {
-                                    Elemet = $"<input name=\"name\" style=\"color:var(--reply-text)\"  value='{Entrie.Response.Input.Password.Value}' class=\"tyn-chat-form-input\" type=\"password\" placeholder=\"{Entrie.Response.Input.Password.Placeholder}\">";
+                                    Elemet = $"<input name=\"name\" style=\"color:var(--reply-text)\"  value='{WebUtility.HtmlEncode(Entrie.Response.Input.Password.Value)}' class=\"tyn-chat-form-input\" type=\"password\" placeholder=\"{Entrie.Response.Input.Password.Placeholder}\">";
                                 }
 
                                 table = table + Elemet + "</td></tr>";
@@ -754,7 +756,7 @@ namespace Quanovan.Classes.Chats
                         }
 
                         // Cerrar la tabla
-                        table += "</body></table></div>";
+                        table += "</tbody></table></div>";
 
                         Input = table;
                     }
